@@ -657,10 +657,10 @@ namespace teltaTia
 					WriteBuffer.byte04 = 0;
 					WriteBuffer.byte05 = checked((byte)TransferLength);
 					int Written = checked((int)Cnt);
-					int WriteResult = WriteFile(HandleToUSBDevice1, ref WriteBuffer, 65, ref Written, 0);
+					int WriteResult = WriteFile(checked((int)DeviceHandle), ref WriteBuffer, 65, ref Written, 0);
 					Cnt = Written;
 					short Status1 = checked((short)WriteResult);
-					Status3 = WaitForSingleObject(HandleToUSBDevice1, 1000);
+					Status3 = WaitForSingleObject(checked((int)DeviceHandle), 1000);
 					if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, 258, false))))
 					{
 						break;

@@ -456,7 +456,7 @@ namespace teltaTia
             MySecurity.bInheritHandle = -1;
             MySecurity.nLength = Strings.Len(MySecurity);
             HidD_GetHidGuid(ref HidGuid);
-            string dum = null;
+            string dum = "";
             DevInfo = SetupDiGetClassDevs(ref HidGuid, ref dum, 0, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
 
             memberIndex = 0;

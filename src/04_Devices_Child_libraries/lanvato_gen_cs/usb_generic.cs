@@ -780,11 +780,11 @@ namespace teltaTia
 				// *************************************************************************************************/
 				WriteBuffer.byte00 = 0;
 				WriteBuffer.byte01 = 40;
-				BytesWritten = WriteFile(HandleToUSBDevice1, ref WriteBuffer, 65, ref BytesWritten, 0);
+				BytesWritten = WriteFile(checked((int)DeviceHandle), ref WriteBuffer, 65, ref BytesWritten, 0);
 				// *************************************************************************************************/
 				
 				//readbuffer is the data packet sent back by the trainer
-				EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+				EventObject = WaitForSingleObject(checked((int)DeviceHandle), 1000);
 				
 				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != 258))
 				{

@@ -27,7 +27,7 @@ namespace teltaTia
 
         try {
             if (Operators.CompareString(GenModel, "SSG-15G-RC", false) == 0 | Operators.CompareString(GenModel, "SSG-10G-RC", false) == 0) {
-                functionReturnValue = SetFreqAndPowerAlter_SSG15(Fr: Fr, pr: pr, TriggerOut: TriggerOut);
+                functionReturnValue = SetFreqAndPowerAlter_SSG15(Fr: Fr, Pr: pr, TriggerOut: TriggerOut);
             } else if (Operators.CompareString(GenModel, "SSG-6000", false) == 0 | Operators.CompareString(GenModel, "SSG-6000RC", false) == 0 | Operators.CompareString(GenModel, "SSG-6001RC", false) == 0) {
                 functionReturnValue = SetFreqAndPowerAlter(Fr: ref Fr, pr: ref pr, TriggerOut: ref TriggerOut);
             } else if (Operators.CompareString(GenModel, "SSG-6400HS", false) == 0) {
