@@ -150,6 +150,28 @@ namespace teltaTia
             return maxPower;
         }
 
+        public int GetGenStatus(ref byte Locked, ref int PowerIsOn, ref double Fr, ref float pr, ref int UNLEVELHigh, ref int UNLEVELLow)
+        {
+            int result;
+            if (this.Status == 0)
+            {
+                result = 0;
+            }
+            else if (Operators.CompareString(this.GenModel, "SSG-15G-RC", false) == 0 | Operators.CompareString(this.GenModel, "SSG-10G-RC", false) == 0)
+            {
+                result = this.GetGenStatusAlter_SSG15(ref Locked, ref PowerIsOn, ref Fr, ref pr, ref UNLEVELHigh, ref UNLEVELLow);
+            }
+            else if (Operators.CompareString(this.GenModel, "SSG-6400HS", false) == 0)
+            {
+                result = this.GetGenStatusSSG_6400HS(ref Locked, ref PowerIsOn, ref Fr, ref pr, ref UNLEVELHigh, ref UNLEVELLow);
+            }
+            else
+            {
+                result = this.GetGenStatusAlter(ref Locked, ref PowerIsOn, ref Fr, ref pr, ref UNLEVELHigh, ref UNLEVELLow);
+            }
+            return result;
+        }
+
         private int GetGenStatusAlter(ref byte Locked, ref int PowerIsOn, ref double Fr, ref float pr, ref int UNLEVELHigh, ref int UNLEVELLow)
         {
             int result = 0;
