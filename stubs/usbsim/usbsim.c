@@ -208,12 +208,11 @@ static void answer(generator *g, const unsigned char *in)
     unsigned char *out = g->reply;
     memset(out, 0, 65);
     out[1] = in[1];
-    g->has_reply = 1;
+    /* an SSG-6400HS sets and reads its output through SCPI only, and only it speaks SCPI */
+    g->has_reply = strcmp(g->model, "SSG-6400HS") ? in[1] != 1 : in[1] < 103 || in[1] > 105;
+    if (!g->has_reply) return;
     switch (in[1]) {
-    case 1:
-        if (strcmp(g->model, "SSG-6400HS")) g->has_reply = 0;
-        else scpi(g, (const char *)in + 2, (char *)out + 2);
-        break;
+    case 1: scpi(g, (const char *)in + 2, (char *)out + 2); break;
     case 5:
         for (int i = 0; i < in[5] && i < 63 && in[2] * 256 + in[3] + i < 65536; i++) out[2 + i] = g->eeprom[in[2] * 256 + in[3] + i];
         break;
