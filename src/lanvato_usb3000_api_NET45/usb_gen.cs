@@ -333,7 +333,7 @@ namespace teltaTia
           }
           else
           {
-            float num3 = 256f * (float)(int)lpBuffer2.byte02 + (float)(int)lpBuffer2.byte03;
+            float num3 = 256f * (float)(int)lpBuffer2.byte03 + (float)(int)lpBuffer2.byte04;
             num5 = num3 / 100f;
             if ((int)lpBuffer2.byte02 == 1)
               num5 = -1f * num5;
