@@ -342,7 +342,7 @@ namespace teltaTia
             requestBytes[3] = checked((byte)PointNo);
             if (Strings.InStr(this.GenModel, "15G", CompareMethod.Binary) != 0)
             {
-                text = Strings.Format(HopFreq, "0.00#####");
+                text = this.MyFormat(HopFreq, "0.00#####");
                 length = Strings.Len(text);
                 if (length > 60)
                 {
@@ -352,7 +352,7 @@ namespace teltaTia
                 {
                     requestBytes[checked(3 + index)] = checked((byte)Strings.Asc(Strings.Mid(text, index, 1)));
                 }
-                text = Strings.Format(HopPower, "0.0#");
+                text = this.MyFormat(HopPower, "0.0#");
                 length = Strings.Len(text);
                 if (length > 60)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using teltaTia;
 
 namespace teltaTia.Tests
@@ -15,6 +16,15 @@ namespace teltaTia.Tests
             string serial = "";
             if (gen.Connect(ref serial) != 1) throw new InvalidOperationException("no generator connected: " + generators);
             return gen;
+        }
+
+        // Runs a test's body where the culture writes a decimal comma
+        public static void WithDecimalComma(Action body)
+        {
+            var saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { body(); }
+            finally { CultureInfo.CurrentCulture = saved; }
         }
     }
 }

@@ -34,6 +34,17 @@ namespace teltaTia.Tests
         }
 
         [Fact]
+        public void TextValues_AreSentWithADecimalPointWhereTheCultureWritesAComma()
+        {
+            Generators.WithDecimalComma(() =>
+            {
+                SetFreqAndPower_IsReadBackByGetGenStatus("SSG-15G-RC");
+                SetFreqAndPower_IsReadBackByGetGenStatus("SSG-6400HS");
+                Phase_IsSetAndReadOnAnSSG6400HSOnly();
+            });
+        }
+
+        [Fact]
         public void SetFreqAndPowerAndGetGenStatus_WithoutConnection_Return0()
         {
             Generators.Attach("SSG-6000RC:11906020001:1");

@@ -85,6 +85,16 @@ namespace teltaTia.Tests
         }
 
         [Fact]
+        public void TextValues_AreSentWithADecimalPointWhereTheCultureWritesAComma()
+        {
+            Generators.WithDecimalComma(() =>
+            {
+                FrequencySweep_ValuesAreSetAndReadBack("SSG-15G-RC", 1, 60000);
+                FrequencyHopping_PointsAndSettingsAreSetAndReadBack("SSG-15G-RC");
+            });
+        }
+
+        [Fact]
         public void OutOfRangeDirectionOrDwell_Gives999AndSendsNothing()
         {
             var gen = Generators.Connect("SSG-6000RC:11907040001:1");

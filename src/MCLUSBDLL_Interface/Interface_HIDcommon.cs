@@ -259,7 +259,7 @@ namespace teltaTia
             byte result = 0;
             if (Operators.CompareString(this.GenModel, "SSG-6400HS", false) == 0)
             {
-                result = checked((byte)this.SCPI_Command(":PHASE:" + Strings.Format(phas, "0.0#") + "deg"));
+                result = checked((byte)this.SCPI_Command(":PHASE:" + this.MyFormat(phas, "0.0#") + "deg"));
             }
             return result;
         }
@@ -379,7 +379,7 @@ namespace teltaTia
                 writeArray[0] = 0;
                 request.byte01 = 101;
                 writeArray[1] = 101;
-                string text = Strings.Format(Fr, "0.0000000");
+                string text = this.MyFormat(Fr, "0.0000000");
                 int length = Strings.Len(text);
                 int i;
                 for (i = 1; i <= length; i++)
@@ -441,7 +441,7 @@ namespace teltaTia
                 writeArray[0] = 0;
                 request.byte01 = 103;
                 writeArray[1] = 103;
-                string text = Strings.Format(Fr, "0.0000000");
+                string text = this.MyFormat(Fr, "0.0000000");
                 int length = Strings.Len(text);
                 int i;
                 for (i = 1; i <= length; i++)
@@ -449,7 +449,7 @@ namespace teltaTia
                     writeArray[1 + i] = checked((byte)Strings.Asc(Strings.Mid(text, i, 1)));
                 }
                 writeArray[1 + i] = 0;
-                text = Strings.Format(Pr, "0.000");
+                text = this.MyFormat(Pr, "0.000");
                 length = Strings.Len(text);
                 for (i = 1; i <= length; i++)
                 {

@@ -290,7 +290,7 @@ namespace teltaTia
 
                 if (Microsoft.VisualBasic.Strings.InStr(GenModel, "15G", Microsoft.VisualBasic.CompareMethod.Binary) != 0)  // This is a VHF device that needs a vriable length string
                 {
-                    strNumber = Microsoft.VisualBasic.Strings.Format(Pr, "0.0#");
+                    strNumber = MyFormat(Pr, "0.0#");
                     iNumChar = Microsoft.VisualBasic.Strings.Len(strNumber);
                     if (iNumChar > 60)
                         iNumChar = 60;
@@ -395,7 +395,7 @@ namespace teltaTia
 
             if (Microsoft.VisualBasic.Strings.InStr(GenModel, "15G", Microsoft.VisualBasic.CompareMethod.Binary) != 0)  // This is a VHF device that needs a vriable length string
             {
-                strNumber = Microsoft.VisualBasic.Strings.Format(Fr, "0.00#####");
+                strNumber = MyFormat(Fr, "0.00#####");
                 iNumChar = Microsoft.VisualBasic.Strings.Len(strNumber);
                 if (iNumChar > 60)
                     iNumChar = 60;
@@ -498,7 +498,7 @@ namespace teltaTia
 
             if (Microsoft.VisualBasic.Strings.InStr(GenModel, "15G", Microsoft.VisualBasic.CompareMethod.Binary) != 0)  // This is a VHF device that needs a vriable length string
             {
-                strNumber = Microsoft.VisualBasic.Strings.Format(Fr, "0.00#####");
+                strNumber = MyFormat(Fr, "0.00#####");
                 iNumChar = Microsoft.VisualBasic.Strings.Len(strNumber);
                 if (iNumChar > 60)
                     iNumChar = 60;
@@ -600,7 +600,7 @@ namespace teltaTia
 
             if (Microsoft.VisualBasic.Strings.InStr(GenModel, "15G", Microsoft.VisualBasic.CompareMethod.Binary) != 0)  // This is a VHF device that needs a vriable length string
             {
-                strNumber = Microsoft.VisualBasic.Strings.Format(Fr, "0.00#####");
+                strNumber = MyFormat(Fr, "0.00#####");
                 iNumChar = Microsoft.VisualBasic.Strings.Len(strNumber);
                 if (iNumChar > 60)
                     iNumChar = 60;

@@ -31,8 +31,8 @@ namespace teltaTia
             } else if (Operators.CompareString(GenModel, "SSG-6000", false) == 0 | Operators.CompareString(GenModel, "SSG-6000RC", false) == 0 | Operators.CompareString(GenModel, "SSG-6001RC", false) == 0) {
                 functionReturnValue = SetFreqAndPowerAlter(Fr: ref Fr, pr: ref pr, TriggerOut: ref TriggerOut);
             } else if (Operators.CompareString(GenModel, "SSG-6400HS", false) == 0) {
-                Dummy = SCPI_Command(":FREQ:" + Strings.Format(Fr, "0.000000###") + "MHz");
-                Dummy = SCPI_Command(":PWR:" + Strings.Format(pr , "0.000") + "dBm");
+                Dummy = SCPI_Command(":FREQ:" + MyFormat(Fr, "0.000000###") + "MHz");
+                Dummy = SCPI_Command(":PWR:" + MyFormat(pr , "0.000") + "dBm");
                 functionReturnValue = Conversions.ToInteger(Dummy);
             } else {
                 //////!If you want to change uA430 firmware, please comment codes below。
