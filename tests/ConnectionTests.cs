@@ -57,6 +57,7 @@ namespace teltaTia.Tests
             string sn = null;
             gen.Read_SN(ref sn);
             Assert.Equal("11905010002", sn);
+            Assert.Equal(7, gen.Get_Address());
             gen.Disconnect();
             address = 9;
             Assert.Equal(0, gen.ConnectByAddress(ref address));

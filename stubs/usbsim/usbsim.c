@@ -118,7 +118,8 @@ static void attach(const char *spec)
         snprintf(g->path, sizeof g->path, "\\\\?\\hid#vid_20ce&pid_0012#%d&%s#{4d1e55b2-f16f-11cf-88cb-001111000030}", generator_count, serial);
         g->info = &models[0];
         while (g->info->model && strcmp(g->info->model, model)) g->info++;
-        g->eeprom[40] = g->eeprom[64500] = (unsigned char)address;
+        /* an SSG-6400HS and the RC models keep their address at 40, the others at 64500 */
+        g->eeprom[g->info->model && strcmp(model, "SSG-6000") ? 40 : 64500] = (unsigned char)address;
         put_sweep_value(g, 0, g->info->psweep_start, 0);
         put_sweep_value(g, 1, g->info->psweep_stop, 0);
         put_sweep_value(g, 2, g->info->psweep_step, 0);
