@@ -73,6 +73,14 @@ namespace teltaTia.Tests
             Assert.Equal("11905010001 11905010002", serials);
             Assert.Equal(2, gen.Get_Available_Address_List(ref addresses));
             Assert.Equal("5 7", addresses);
+
+            string first = "", sn = null;
+            gen.Connect(ref first);
+            Assert.Equal(2, gen.Get_Available_SN_List(ref serials));
+            Assert.Equal(2, gen.Get_Available_Address_List(ref addresses));
+            Assert.Equal(1, gen.Read_SN(ref sn));
+            Assert.Equal("11905010001", sn);
+            gen.Disconnect();
         }
 
         [Fact]

@@ -711,6 +711,9 @@ namespace teltaTia
 		private void GetAddressList(ref long DeviceHandle1, ref short NoOfDevices, ref int ArraySize, ref string[] AddressArray, ref int[] DeviceNumbers, ref int[] ChipNoArray)
 		{
 			ArraySize = 0;
+			// opening each generator takes over the read handle and name of a connected one: keep them
+			int ConnectedReadHandle = ReadHandle;
+			string ConnectedDeviceName = DeviceName1;
 			string DevName = "";
 			string AddressText;
 			int HidIndex = 0;
@@ -755,6 +758,8 @@ namespace teltaTia
 				}
 			}
 			DeviceHandle1 = 0;
+			ReadHandle = ConnectedReadHandle;
+			DeviceName1 = ConnectedDeviceName;
 			Application.DoEvents();
 		}
 		public int Get_Available_Address_List(ref string Add_List)

@@ -462,6 +462,9 @@ namespace teltaTia
     	
     	short IAP_Num = checked((short)(NoOfDevices - GetNoOfMyHid()));
     	string STringRead = null;
+    	// opening each generator takes over the read handle and name of a connected one: keep them
+    	int ConnectedReadHandle = ReadHandle;
+    	string ConnectedDeviceName = DeviceName1;
     	long I = 0;
     	
     	{
@@ -508,6 +511,8 @@ namespace teltaTia
     		}
     	}
     	HandleToUSBDevice1 = 0;
+    	ReadHandle = ConnectedReadHandle;
+    	DeviceName1 = ConnectedDeviceName;
     	Application.DoEvents();
     }
 		
