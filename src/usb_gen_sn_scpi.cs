@@ -31,9 +31,9 @@ namespace teltaTia
                 while (!(response.byte01 == request.byte01 || waitResult == 258));
                 if (waitResult == 258)
                 {
-                    CloseHandle(HandleToUSBDevice1);
+                    CloseHandle(checked((int)handle));
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
+                    handle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
                     ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
                 }
                 else

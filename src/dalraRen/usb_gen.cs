@@ -679,6 +679,8 @@ namespace teltaTia
 					if (Operators.ConditionalCompareObjectEqual(Status3, 258, false))
 					{
 
+						// a generator that is only being scanned is closed by the caller: reopen only the connected one
+						if (DeviceHandle != HandleToUSBDevice1) return;
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
 						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);

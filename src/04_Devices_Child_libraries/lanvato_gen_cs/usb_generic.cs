@@ -800,6 +800,8 @@ namespace teltaTia
 					if (EventObject == 258)
 					{
 						// *************************************************************************************************/
+						// a generator that is only being scanned is closed by the caller: reopen only the connected one
+						if (DeviceHandle != HandleToUSBDevice1) return Read_ModelNamePrivate;
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
 						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
