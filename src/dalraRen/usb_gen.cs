@@ -432,7 +432,8 @@ namespace teltaTia
 				{
 					OutReportBuffer.byte01 = 13;
 				}
-				if (FirmwareType == 1)
+				// Set_Trigger sets register 66 on an SSG-6400HS too
+				if (FirmwareType == 1 | Operators.CompareString(GenModel, "SSG-6400HS", false) == 0)
 				{
 					OutReportBuffer.byte02 = 66;
 					OutReportBuffer.byte03 = 6;
