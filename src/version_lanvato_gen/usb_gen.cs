@@ -689,11 +689,11 @@ namespace teltaTia
             HIDOverlapped.hEvent = EventObject;
         }
 
-        private short VarPtr(object e)
+        // The object stays pinned, so that the address it gives stays valid
+        private IntPtr VarPtr(object e)
         {
             GCHandle gch = GCHandle.Alloc(e, GCHandleType.Pinned);
-            short returnValue = checked((short)(gch.AddrOfPinnedObject().ToInt32()));
-            gch.Free();
+            IntPtr returnValue = gch.AddrOfPinnedObject();
             return returnValue;
         }
 
