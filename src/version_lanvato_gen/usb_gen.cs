@@ -102,7 +102,7 @@ namespace teltaTia
         static extern int HidP_GetValueCaps(short ReportType, ref byte ValueCaps, ref short ValueCapsLength, int PreparsedData);
 
         [DllImport("hid.dll", EntryPoint = "HidD_FreePreparsedData", CharSet = CharSet.Ansi, SetLastError = true, ExactSpelling = true)]
-        static extern int HidD_FreePreparsedData(ref int PreparsedData);
+        static extern int HidD_FreePreparsedData(int PreparsedData);
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetHidGuid", SetLastError = true)]
         static extern void HidD_GetHidGuid(ref GUIDD lpHidGuid);
@@ -421,7 +421,7 @@ namespace teltaTia
             FuncValue = HidP_GetValueCaps(HidP_Input, ref inputValueCaps[0], ref Capabilities.NumberInputValueCaps, (int)object1);
             obj = object1;
             intobj = (int)obj;
-            FuncValue = HidD_FreePreparsedData(ref intobj);
+            FuncValue = HidD_FreePreparsedData(intobj);
             obj = intobj;
         }
 
@@ -597,6 +597,11 @@ namespace teltaTia
             try
             {
                 xx = Math.Log10(Conversions.ToDouble(X));
+                // Log10 of zero or a negative number gives no exception but -Infinity or NaN
+                if (double.IsNaN(xx) || double.IsNegativeInfinity(xx))
+                {
+                    xx = -999;
+                }
 
             }
             catch (Exception e)
