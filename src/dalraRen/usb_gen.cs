@@ -252,11 +252,9 @@ namespace teltaTia
 			}
 			else
 			{
-				byte[] ReadBuffer = new byte[9];
-				// the RC models keep their address where Read_Address finds it
-				long AddressOffset = Operators.CompareString(GenModel, "SSG-6000RC", false) == 0 | Operators.CompareString(GenModel, "SSG-6001RC", false) == 0 | Operators.CompareString(GenModel, "SSG-15G-RC", false) == 0 | Operators.CompareString(GenModel, "SSG-10G-RC", false) == 0 ? 40 : 64500;
-				ReadExternalEEPROM(HandleToUSBDevice1, 1, ReadBuffer, AddressOffset, false);
-				result=ReadBuffer[0];
+				// Read_Address knows at which offset each model keeps its address
+				long DeviceHandle = HandleToUSBDevice1;
+				result = Read_Address(ref DeviceHandle);
 			}
 			return result;
 			
