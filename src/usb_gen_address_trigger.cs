@@ -208,7 +208,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				Status3 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, 258, false))))
+				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, WAIT_TIMEOUT, false))))
 				{
 					do
 					{
@@ -217,14 +217,14 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status3 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status3, 258, false))));
+					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status3, WAIT_TIMEOUT, false))));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status3, 258, false))
+					if (Operators.ConditionalCompareObjectEqual(Status3, WAIT_TIMEOUT, false))
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					}
 					else
 					{
@@ -272,7 +272,7 @@ namespace teltaTia
 			}
 			else
 			{
-				ReadExternalEEPROM(HandleToUSBDevice1, 1, ReadBuffer, 64500, false);
+				ReadExternalEEPROM(HandleToUSBDevice1, 1, ReadBuffer, Gen_Comunication_Address, false);
 			}
 
 			return ReadBuffer[0];
@@ -299,7 +299,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, 258, false))))
+				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
 				{
 
 					do
@@ -309,14 +309,14 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, 258, false))));
+					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, 258, false))
+					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					}
 					else
 					{
@@ -361,7 +361,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, 258, false))))
+				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
 				{
 
 					do
@@ -371,14 +371,14 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, 258, false))));
+					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, 258, false))
+					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					}
 					else
 					{
@@ -454,7 +454,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				object Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, 258, false))))
+				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
 				{
 
 					do
@@ -464,14 +464,14 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, 258, false))));
+					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, 258, false))
+					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					}
 					else
 					{
@@ -523,7 +523,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				object Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, 258, false))))
+				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
 				{
 
 					do
@@ -533,14 +533,14 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, 258, false))));
+					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, 258, false))
+					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					}
 					else
 					{
@@ -607,7 +607,7 @@ namespace teltaTia
 				Cnt = Written;
 				short Status1 = checked((short)WriteResult);
 				Status3 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, 258, false))))
+				if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, WAIT_TIMEOUT, false))))
 				{
 					break;
 				}
@@ -619,13 +619,13 @@ namespace teltaTia
 					ByteReturned = BytesRead;
 					Status3 = WaitForSingleObject(ReadHandle, 1000);
 				}
-				while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status3, 258, false))));
-				if (Operators.ConditionalCompareObjectEqual(Status3, 258, false))
+				while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status3, WAIT_TIMEOUT, false))));
+				if (Operators.ConditionalCompareObjectEqual(Status3, WAIT_TIMEOUT, false))
 				{
 					Cnt = CloseHandle(HandleToUSBDevice1);
 					Cnt = CloseHandle(ReadHandle);
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					return;
 				}
 			}
@@ -662,7 +662,7 @@ namespace teltaTia
 					Cnt = Written;
 					short Status1 = checked((short)WriteResult);
 					Status3 = WaitForSingleObject(checked((int)DeviceHandle), 1000);
-					if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, 258, false))))
+					if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, WAIT_TIMEOUT, false))))
 					{
 						break;
 					}
@@ -674,16 +674,16 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status3 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((ReadBuffer2.byte01 == WriteBuffer.byte01), Operators.CompareObjectEqual(Status3, 258, false))));
-					if (Operators.ConditionalCompareObjectEqual(Status3, 258, false))
+					while (!Conversions.ToBoolean(Operators.OrObject((ReadBuffer2.byte01 == WriteBuffer.byte01), Operators.CompareObjectEqual(Status3, WAIT_TIMEOUT, false))));
+					if (Operators.ConditionalCompareObjectEqual(Status3, WAIT_TIMEOUT, false))
 					{
 
 						// a generator that is only being scanned is closed by the caller: reopen only the connected one
 						if (DeviceHandle != HandleToUSBDevice1) return;
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 0, 0);
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref sa, 3, 1073741824, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref sa, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						return;
 
 					}

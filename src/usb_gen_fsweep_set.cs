@@ -28,7 +28,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -40,17 +40,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     BytesRead = CloseHandle(HandleToUSBDevice1);
                     BytesRead = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 
                     result = -999;
                 }
@@ -94,7 +94,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -106,17 +106,17 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                    if (retval == 0x102)
+                    if (retval == WAIT_TIMEOUT)
                     {
                         // Close the handle to the HID device, and then re-open it.
                         lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                         lngBytesWritten = CloseHandle(ReadHandle);
 
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -164,7 +164,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -176,17 +176,17 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                    if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                    if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                     {
                         // Close the handle to the HID device, and then re-open it.
                         lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                         lngBytesWritten = CloseHandle(ReadHandle);
 
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -227,7 +227,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -239,17 +239,17 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                    if (retval == 0x102)
+                    if (retval == WAIT_TIMEOUT)
                     {
                         // Close the handle to the HID device, and then re-open it.
                         lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                         lngBytesWritten = CloseHandle(ReadHandle);
 
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -323,7 +323,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -335,17 +335,17 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                    if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                    if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                     {
                         // Close the handle to the HID device, and then re-open it.
                         lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                         lngBytesWritten = CloseHandle(ReadHandle);
 
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -436,7 +436,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -448,17 +448,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                     lngBytesWritten = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -539,7 +539,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -551,17 +551,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                     lngBytesWritten = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -641,7 +641,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102) ) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT) ) == true) // This indicates that the
                                                                                                          // Write command was successful
                                                                                                          // otherwise a timeout occurred
             {
@@ -653,17 +653,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                     lngBytesWritten = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -702,7 +702,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102) ) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT) ) == true) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -714,17 +714,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                     lngBytesWritten = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -763,7 +763,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102) ) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT) ) == true) // This indicates that the
                                                                                                          // Write command was successful
                                                                                                          // otherwise a timeout occurred
             {
@@ -775,17 +775,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                     lngBytesWritten = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -820,7 +820,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != 0x102)) == true) // This indicates that the
+            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -832,17 +832,17 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == 0x102)));
+                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
-                if (retval == 0x102) // If there was a failure of the Read file due to timeout
+                if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
                 {
                     // Close the handle to the HID device, and then re-open it.
                     lngBytesWritten = CloseHandle(HandleToUSBDevice1);
                     lngBytesWritten = CloseHandle(ReadHandle);
 
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, unchecked((int)0xC0000000), 3, ref Security, 3, (int)0x40000000, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref Security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {

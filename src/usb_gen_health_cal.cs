@@ -130,7 +130,7 @@ namespace teltaTia
 				//readbuffer is the data packet sent back by the trainer
 				EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 				
-				if (BytesWritten == 1 & EventObject != 258)
+				if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 				{
 					do
 					{
@@ -138,9 +138,9 @@ namespace teltaTia
 						ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 						// *************************************************************************************************/
 						EventObject = WaitForSingleObject(ReadHandle, 1000);
-					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 					
-					if (EventObject == 258)
+					if (EventObject == WAIT_TIMEOUT)
 					{
 						Get_Noise_Spur_Mode = 0;
 						
@@ -148,11 +148,11 @@ namespace teltaTia
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
 						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref 
-																						argSec_Des, 3, 0, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref 
+																						argSec_Des, OPEN_EXISTING, 0, 0);
 						SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref 
-																						argSec_Des1, 3, 1073741824, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref 
+																						argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						// *************************************************************************************************/
 					}
 					else
@@ -193,7 +193,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -201,17 +201,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -263,7 +263,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -271,17 +271,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -334,7 +334,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -342,17 +342,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -402,7 +402,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -410,17 +410,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -467,7 +467,7 @@ namespace teltaTia
 		    //readbuffer is the data packet sent back by the trainer
 		    EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-		    if (BytesWritten == 1 & EventObject != 258)
+		    if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 		    {
 		        do
 		        {
@@ -475,17 +475,17 @@ namespace teltaTia
 		            ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 		            // *************************************************************************************************/
 		            EventObject = WaitForSingleObject(ReadHandle, 1000);
-		        } while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+		        } while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 
-		        if (EventObject == 258)
+		        if (EventObject == WAIT_TIMEOUT)
 		        {
 		            // *************************************************************************************************/
 		            var argtmpResult = CloseHandle(HandleToUSBDevice1);
 		            var argtmpResult1 = CloseHandle(ReadHandle);
 		            SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-		            HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+		            HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 		            SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-		            ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+		            ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 		            // *************************************************************************************************/
 		        }
 		        else
@@ -521,7 +521,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -529,17 +529,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -588,7 +588,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -596,17 +596,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -644,7 +644,7 @@ namespace teltaTia
 			//readbuffer is the data packet sent back by the trainer
 			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != 258)
+			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 			{
 				do
 				{
@@ -652,17 +652,17 @@ namespace teltaTia
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
 					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 				
-				if (EventObject == 258)
+				if (EventObject == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
 					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -700,7 +700,7 @@ namespace teltaTia
 				//readbuffer is the data packet sent back by the trainer
 				EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 				
-				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != 258))
+				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != WAIT_TIMEOUT))
 				{
 					
 					do
@@ -709,17 +709,17 @@ namespace teltaTia
 						ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 						// *************************************************************************************************/
 						EventObject = WaitForSingleObject(ReadHandle, 1000);
-					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 					
-					if (EventObject == 258)
+					if (EventObject == WAIT_TIMEOUT)
 					{
 						// *************************************************************************************************/
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
 						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 						SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						// *************************************************************************************************/
 						Read_ModelName = 0;
 						ModelName = "";
@@ -786,7 +786,7 @@ namespace teltaTia
 				//readbuffer is the data packet sent back by the trainer
 				EventObject = WaitForSingleObject(checked((int)DeviceHandle), 1000);
 				
-				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != 258))
+				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != WAIT_TIMEOUT))
 				{
 					
 					do
@@ -795,9 +795,9 @@ namespace teltaTia
 						ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 						// *************************************************************************************************/
 						EventObject = WaitForSingleObject(ReadHandle, 1000);
-					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == 258));
+					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
 					
-					if (EventObject == 258)
+					if (EventObject == WAIT_TIMEOUT)
 					{
 						// *************************************************************************************************/
 						// a generator that is only being scanned is closed by the caller: reopen only the connected one
@@ -805,9 +805,9 @@ namespace teltaTia
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
 						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-						HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des, 3, 0, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
 						SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-						ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref argSec_Des1, 3, 1073741824, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						// *************************************************************************************************/
 					}
 					else

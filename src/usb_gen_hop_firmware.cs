@@ -24,20 +24,20 @@ namespace teltaTia
             request.byte03 = checked((byte)PointNo);
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -108,20 +108,20 @@ namespace teltaTia
             request.byte02 = 8;
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -143,20 +143,20 @@ namespace teltaTia
             request.byte02 = 9;
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -181,20 +181,20 @@ namespace teltaTia
                 request.byte03 = checked((byte)SweepDirection);
                 int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 258)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                         waitResult = WaitForSingleObject(ReadHandle, 1000);
                     }
-                    while (!(response.byte01 == request.byte01 || waitResult == 258));
-                    if (waitResult == 258)
+                    while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         CloseHandle(HandleToUSBDevice1);
                         CloseHandle(ReadHandle);
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -224,20 +224,20 @@ namespace teltaTia
             }
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -260,20 +260,20 @@ namespace teltaTia
             request.byte03 = checked((byte)onoff);
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -296,20 +296,20 @@ namespace teltaTia
             request.byte03 = checked((byte)HopNoOfPoints);
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -399,20 +399,20 @@ namespace teltaTia
             }
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -435,20 +435,20 @@ namespace teltaTia
             request.byte03 = checked((byte)SweepTriggerIn);
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -471,20 +471,20 @@ namespace teltaTia
             request.byte03 = checked((byte)SweepTriggerOut);
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -505,20 +505,20 @@ namespace teltaTia
             request.byte01 = 99;
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -544,20 +544,20 @@ namespace teltaTia
             request.byte01 = 99;
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {

@@ -66,7 +66,7 @@ namespace teltaTia
 
                 Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, 0);
                 dReturn = WaitForSingleObject(HandleToUSBDevice1, 1000);
-                if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, 258, false))))
+                if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false))))
                 {
                     do
                     {
@@ -74,13 +74,13 @@ namespace teltaTia
                         dReturn = WaitForSingleObject(ReadHandle, 1000);
                     }
                     while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                                    Operators.CompareObjectEqual(dReturn, 258, false))));
-                    if (Operators.ConditionalCompareObjectEqual(dReturn, 258, false))
+                                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
+                    if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false))
                     {
                         Dummy = CloseHandle(HandleToUSBDevice1);
                         Dummy = CloseHandle(ReadHandle);
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 1073741824, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else {
                         functionReturnValue = (int)Conversions.ToInteger(Dummy);
@@ -126,20 +126,20 @@ namespace teltaTia
 
                 Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
                 dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
-                if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, ((int)1), false), Operators.CompareObjectNotEqual(dReturn, ((int)258), false))))
+                if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, ((int)1), false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false))))
                 {
                     do
                     {
                         ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                         dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                     }
-                    while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(((UInt32)GRBuffer.byte01), ((UInt32)GWBuffer.byte01), false), Operators.CompareObjectEqual(dReturn, ((int)258), false))));
-                    if (Operators.ConditionalCompareObjectEqual(dReturn, ((int)258), false))
+                    while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(((UInt32)GRBuffer.byte01), ((UInt32)GWBuffer.byte01), false), Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
+                    if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false))
                     {
                         Dummy = CloseHandle(HandleToUSBDevice1);
                         Dummy = CloseHandle(ReadHandle);
-                        HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 0, 0);
-                        ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 1073741824, 0);
+                        HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
+                        ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -193,18 +193,18 @@ namespace teltaTia
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
 
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, 258, false)))) {
+            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
                 while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, 258, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, 258, false)) {
+                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
+                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else {
                     functionReturnValue = (int)GRBuffer.byte02;
@@ -247,19 +247,19 @@ namespace teltaTia
             //Value        
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, 258, false)))) {
+            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
                 while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, 258, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, 258, false)) {
+                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
+                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
 
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 
                 }
                 else {
@@ -302,19 +302,19 @@ namespace teltaTia
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
 
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, 258, false)))) {
+            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
                 while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, 258, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, 258, false)) {
+                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
+                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
 
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 
                 }
                 else {
@@ -368,19 +368,19 @@ namespace teltaTia
             UpdateWriteBufferWithArray(ref TempArray, ref GWBuffer);
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, 258, false)))) {
+            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
                 while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, 258, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, 258, false)) {
+                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
+                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
 
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref SecurityAttributes, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 
                 }
                 else {

@@ -23,7 +23,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num4;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -35,13 +35,13 @@ namespace teltaTia
           object obj3 = (object)num6;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return 256 * (int)lpBuffer2.byte02 + (int)lpBuffer2.byte03;
@@ -68,7 +68,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num2;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -80,13 +80,13 @@ namespace teltaTia
           object obj3 = (object)num4;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
         {
@@ -135,7 +135,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num4;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -147,13 +147,13 @@ namespace teltaTia
           object obj3 = (object)num6;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return 256 * (int)lpBuffer2.byte02 + (int)lpBuffer2.byte03;
@@ -178,7 +178,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num4;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -190,13 +190,13 @@ namespace teltaTia
           object obj3 = (object)num6;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return 256 * (int)lpBuffer2.byte02 + (int)lpBuffer2.byte03;
@@ -223,7 +223,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num2;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -235,13 +235,13 @@ namespace teltaTia
           object obj3 = (object)num4;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
         {
@@ -293,7 +293,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num2;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -305,13 +305,13 @@ namespace teltaTia
           object obj3 = (object)num4;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
         {
@@ -363,7 +363,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num2;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -375,13 +375,13 @@ namespace teltaTia
           object obj3 = (object)num4;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
         {
@@ -431,7 +431,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num4;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -443,13 +443,13 @@ namespace teltaTia
           object obj3 = (object)num6;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return (int)lpBuffer2.byte02;
@@ -474,7 +474,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num4;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -486,13 +486,13 @@ namespace teltaTia
           object obj3 = (object)num6;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return (int)lpBuffer2.byte02;
@@ -520,7 +520,7 @@ namespace teltaTia
         numberOfBytesWritten = (long) lpNumberOfBytesWritten;
         object left1 = (object) num2;
         object right1 = (object) usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-        if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(left1, (object) 1, false), Operators.CompareObjectNotEqual(right1, (object) 258, false))))
+        if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(left1, (object) 1, false), Operators.CompareObjectNotEqual(right1, WAIT_TIMEOUT, false))))
         {
           object left2;
           do
@@ -533,13 +533,13 @@ namespace teltaTia
             object left3 = (object) num4;
             left2 = (object) usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
           }
-          while (!Conversions.ToBoolean(Operators.OrObject((object) ((int) lpBuffer2.byte01 == (int) lpBuffer1.byte01), Operators.CompareObjectEqual(left2, (object) 258, false))));
-          if (Operators.ConditionalCompareObjectEqual(left2, (object) 258, false))
+          while (!Conversions.ToBoolean(Operators.OrObject((object) ((int) lpBuffer2.byte01 == (int) lpBuffer1.byte01), Operators.CompareObjectEqual(left2, WAIT_TIMEOUT, false))));
+          if (Operators.ConditionalCompareObjectEqual(left2, WAIT_TIMEOUT, false))
           {
             int num3 = (int) usb_gen.CloseHandle(this.HandleToUSBDevice1);
             int num4 = (int) usb_gen.CloseHandle(this.ReadHandle);
-            this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-            this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+            this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+            this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
           }
           else
             return 1;
@@ -569,7 +569,7 @@ namespace teltaTia
       numberOfBytesWritten = (long) lpNumberOfBytesWritten;
       object left1 = (object) num5;
       object left3 = (object) usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(left1, (object) 1, false), Operators.CompareObjectNotEqual(left3, (object) 258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(left1, (object) 1, false), Operators.CompareObjectNotEqual(left3, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -581,13 +581,13 @@ namespace teltaTia
           object left2 = (object) num4;
           left3 = (object) usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object) ((int) lpBuffer2.byte01 == (int) lpBuffer1.byte01), Operators.CompareObjectEqual(left3, (object) 258, false))));
-        if (Operators.ConditionalCompareObjectEqual(left3, (object) 258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object) ((int) lpBuffer2.byte01 == (int) lpBuffer1.byte01), Operators.CompareObjectEqual(left3, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(left3, WAIT_TIMEOUT, false))
         {
           int num6 = (int) usb_gen.CloseHandle(this.HandleToUSBDevice1);
           int num7 = (int) usb_gen.CloseHandle(this.ReadHandle);
-          this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return 1;
@@ -613,7 +613,7 @@ namespace teltaTia
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
       object obj1 = (object)num2;
       object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, (object)258, false))))
+      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
       {
         do
         {
@@ -625,13 +625,13 @@ namespace teltaTia
           object obj3 = (object)num4;
           obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, (object)258, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, (object)258, false))
+        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
+        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
-          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-          ReadHandle = usb_gen.CreateFile(DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+          HandleToUSBDevice1 = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+          ReadHandle = usb_gen.CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
         }
         else
           return 1;

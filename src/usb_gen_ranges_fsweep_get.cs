@@ -37,20 +37,20 @@ namespace teltaTia
                 lpBuffer.byte01 = (byte)43;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 & waitResult != 258)
+                if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                    if (waitResult == 258)
+                    while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -84,20 +84,20 @@ namespace teltaTia
                 lpBuffer.byte01 = (byte)42;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 & waitResult != 258)
+                if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                    if (waitResult == 258)
+                    while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -131,20 +131,20 @@ namespace teltaTia
                 lpBuffer.byte01 = (byte)44;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 & waitResult != 258)
+                if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                    if (waitResult == 258)
+                    while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -167,20 +167,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult != 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult != WAIT_TIMEOUT)
                     return lpOutBuffer.byte02;
                 usb_gen.CloseHandle(this.HandleToUSBDevice1);
                 usb_gen.CloseHandle(this.ReadHandle);
-                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
             }
             return -999;
         }
@@ -197,20 +197,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult != 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult != WAIT_TIMEOUT)
                     return checked(256 * (int)lpOutBuffer.byte02 + (int)lpOutBuffer.byte03);
                 usb_gen.CloseHandle(this.HandleToUSBDevice1);
                 usb_gen.CloseHandle(this.ReadHandle);
-                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
             }
             return -999;
         }
@@ -227,20 +227,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult != 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult != WAIT_TIMEOUT)
                     return checked(256 * (int)lpOutBuffer.byte02 + (int)lpOutBuffer.byte03);
                 usb_gen.CloseHandle(this.HandleToUSBDevice1);
                 usb_gen.CloseHandle(this.ReadHandle);
-                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
             }
             return -999;
         }
@@ -257,20 +257,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult != 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult != WAIT_TIMEOUT)
                     return checked(256 * (int)lpOutBuffer.byte02 + (int)lpOutBuffer.byte03);
                 usb_gen.CloseHandle(this.HandleToUSBDevice1);
                 usb_gen.CloseHandle(this.ReadHandle);
-                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
             }
             return -999;
         }
@@ -289,20 +289,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult == 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     usb_gen.CloseHandle(this.HandleToUSBDevice1);
                     usb_gen.CloseHandle(this.ReadHandle);
-                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -344,20 +344,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult == 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     usb_gen.CloseHandle(this.HandleToUSBDevice1);
                     usb_gen.CloseHandle(this.ReadHandle);
-                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -401,20 +401,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult == 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     usb_gen.CloseHandle(this.HandleToUSBDevice1);
                     usb_gen.CloseHandle(this.ReadHandle);
-                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -458,20 +458,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult == 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     usb_gen.CloseHandle(this.HandleToUSBDevice1);
                     usb_gen.CloseHandle(this.ReadHandle);
-                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -513,20 +513,20 @@ namespace teltaTia
             int lpNumberOfBytesRead = 0;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref lpBuffer, 65, ref lpNumberOfBytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 & waitResult != 258)
+            if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref lpOutBuffer, 65, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == 258));
-                if (waitResult != 258)
+                while (!(lpOutBuffer.byte01 == lpBuffer.byte01 | waitResult == WAIT_TIMEOUT));
+                if (waitResult != WAIT_TIMEOUT)
                     return lpOutBuffer.byte02;
                 usb_gen.CloseHandle(this.HandleToUSBDevice1);
                 usb_gen.CloseHandle(this.ReadHandle);
-                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 0, 0);
-                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref lpSecurityAttributes, 3, 1073741824, 0);
+                this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, 0, 0);
+                this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref lpSecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
             }
             return -999;
         }

@@ -21,20 +21,20 @@ namespace teltaTia
             request.byte01 = 41;
             int writeResult = WriteFile(checked((int)handle), ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(checked((int)handle), 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(checked((int)handle));
                     CloseHandle(ReadHandle);
-                    handle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    handle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -76,20 +76,20 @@ namespace teltaTia
             UpdateWriteBufferWithArray(ref requestBytes, ref request);
             int writeResult = WriteFile(HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 258)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     ReadFile(ReadHandle, ref response, 65, ref bytesRead, ref HIDOverlapped);
                     waitResult = WaitForSingleObject(ReadHandle, 1000);
                 }
-                while (!(response.byte01 == request.byte01 || waitResult == 258));
-                if (waitResult == 258)
+                while (!(response.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     CloseHandle(HandleToUSBDevice1);
                     CloseHandle(ReadHandle);
-                    HandleToUSBDevice1 = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 0, 0);
-                    ReadHandle = CreateFile(DeviceName1, -1073741824, 3, ref security, 3, 1073741824, 0);
+                    HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, 0, 0);
+                    ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref security, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {

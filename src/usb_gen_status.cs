@@ -19,20 +19,20 @@ namespace teltaTia
             request.byte01 = 47;
             int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
             int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-            if (writeResult == 1 && waitResult != 0x102)
+            if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
             {
                 do
                 {
                     usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                     waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                 }
-                while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                if (waitResult == 0x102)
+                while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                if (waitResult == WAIT_TIMEOUT)
                 {
                     usb_gen.CloseHandle(this.HandleToUSBDevice1);
                     usb_gen.CloseHandle(this.ReadHandle);
-                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                    this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                    this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                 }
                 else
                 {
@@ -69,20 +69,20 @@ namespace teltaTia
                 request.byte01 = 45;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 0x102)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                    if (waitResult == 0x102)
+                    while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -121,20 +121,20 @@ namespace teltaTia
                 request.byte01 = 46;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 0x102)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                    if (waitResult == 0x102)
+                    while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -186,20 +186,20 @@ namespace teltaTia
                 request.byte01 = 105;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 0x102)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                    if (waitResult == 0x102)
+                    while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -311,20 +311,20 @@ namespace teltaTia
                 request.byte01 = 105;
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 0x102)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                    if (waitResult == 0x102)
+                    while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -398,20 +398,20 @@ namespace teltaTia
                 this.UpdateWriteBufferWithArray(ref writeArray, ref request);
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 0x102)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                    if (waitResult == 0x102)
+                    while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -467,20 +467,20 @@ namespace teltaTia
                 this.UpdateWriteBufferWithArray(ref writeArray, ref request);
                 int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                 int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                if (writeResult == 1 && waitResult != 0x102)
+                if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                 {
                     do
                     {
                         usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                         waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                     }
-                    while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                    if (waitResult == 0x102)
+                    while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                    if (waitResult == WAIT_TIMEOUT)
                     {
                         usb_gen.CloseHandle(this.HandleToUSBDevice1);
                         usb_gen.CloseHandle(this.ReadHandle);
-                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                        this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                        this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else
                     {
@@ -550,20 +550,20 @@ namespace teltaTia
                     }
                     int writeResult = usb_gen.WriteFile(this.HandleToUSBDevice1, ref request, 65, ref bytesWritten, 0);
                     int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-                    if (writeResult == 1 && waitResult != 0x102)
+                    if (writeResult == 1 && waitResult != WAIT_TIMEOUT)
                     {
                         do
                         {
                             usb_gen.ReadFile(this.ReadHandle, ref reply, 65, ref bytesRead, ref this.HIDOverlapped);
                             waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
                         }
-                        while (!(reply.byte01 == request.byte01 || waitResult == 0x102));
-                        if (waitResult == 0x102)
+                        while (!(reply.byte01 == request.byte01 || waitResult == WAIT_TIMEOUT));
+                        if (waitResult == WAIT_TIMEOUT)
                         {
                             usb_gen.CloseHandle(this.HandleToUSBDevice1);
                             usb_gen.CloseHandle(this.ReadHandle);
-                            this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 0, 0);
-                            this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, -1073741824, 3, ref securityAttributes, 3, 1073741824, 0);
+                            this.HandleToUSBDevice1 = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, 0, 0);
+                            this.ReadHandle = usb_gen.CreateFile(this.DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref securityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                         }
                         else
                         {
