@@ -193,7 +193,7 @@ namespace teltaTia
 			ByteBuffer OutReportBuffer = default(ByteBuffer);
 			long Cnt = 0;
 			ByteBuffer InReportBuffer = default(ByteBuffer);
-			object Status3 = null;
+			int Status3 = 0;
 			ProjectData.ClearProjectError();
 
 			try
@@ -208,7 +208,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				Status3 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, WAIT_TIMEOUT, false))))
+				if (Status1 == 1 & Status3 != WAIT_TIMEOUT)
 				{
 					do
 					{
@@ -217,9 +217,9 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status3 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status3, WAIT_TIMEOUT, false))));
+					while (!(InReportBuffer.byte01 == OutReportBuffer.byte01 | Status3 == WAIT_TIMEOUT));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status3, WAIT_TIMEOUT, false))
+					if (Status3 == WAIT_TIMEOUT)
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
@@ -285,7 +285,7 @@ namespace teltaTia
 			SECURITY_ATTRIBUTES sa = default(SECURITY_ATTRIBUTES);
 			ByteBuffer OutReportBuffer = default(ByteBuffer);
 			ByteBuffer InReportBuffer = default(ByteBuffer);
-			object Status2 = null;
+			int Status2 = 0;
 			ProjectData.ClearProjectError();
 
 			try
@@ -299,7 +299,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
+				if (Status1 == 1 & Status2 != WAIT_TIMEOUT)
 				{
 
 					do
@@ -309,9 +309,9 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
+					while (!(InReportBuffer.byte01 == OutReportBuffer.byte01 | Status2 == WAIT_TIMEOUT));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
+					if (Status2 == WAIT_TIMEOUT)
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
@@ -341,7 +341,7 @@ namespace teltaTia
 			SECURITY_ATTRIBUTES sa = default(SECURITY_ATTRIBUTES);
 			ByteBuffer OutReportBuffer = default(ByteBuffer);
 			ByteBuffer InReportBuffer = default(ByteBuffer);
-			object Status2 = null;
+			int Status2 = 0;
 			ProjectData.ClearProjectError();
 
 			try
@@ -361,7 +361,7 @@ namespace teltaTia
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
 				Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
+				if (Status1 == 1 & Status2 != WAIT_TIMEOUT)
 				{
 
 					do
@@ -371,9 +371,9 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
+					while (!(InReportBuffer.byte01 == OutReportBuffer.byte01 | Status2 == WAIT_TIMEOUT));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
+					if (Status2 == WAIT_TIMEOUT)
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
@@ -453,8 +453,8 @@ namespace teltaTia
 				int WriteResult = WriteFile(HandleToUSBDevice1, ref OutReportBuffer, 65, ref Written, 0);
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
-				object Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
+				int Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
+				if (Status1 == 1 & Status2 != WAIT_TIMEOUT)
 				{
 
 					do
@@ -464,9 +464,9 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
+					while (!(InReportBuffer.byte01 == OutReportBuffer.byte01 | Status2 == WAIT_TIMEOUT));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
+					if (Status2 == WAIT_TIMEOUT)
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
@@ -522,8 +522,8 @@ namespace teltaTia
 				int WriteResult = WriteFile(HandleToUSBDevice1, ref OutReportBuffer, 65, ref Written, 0);
 				Cnt = Written;
 				Status1 = checked((short)WriteResult);
-				object Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status2, WAIT_TIMEOUT, false))))
+				int Status2 = WaitForSingleObject(HandleToUSBDevice1, 1000);
+				if (Status1 == 1 & Status2 != WAIT_TIMEOUT)
 				{
 
 					do
@@ -533,9 +533,9 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status2 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status2, WAIT_TIMEOUT, false))));
+					while (!(InReportBuffer.byte01 == OutReportBuffer.byte01 | Status2 == WAIT_TIMEOUT));
 					
-					if (Operators.ConditionalCompareObjectEqual(Status2, WAIT_TIMEOUT, false))
+					if (Status2 == WAIT_TIMEOUT)
 					{
 						Cnt = CloseHandle(HandleToUSBDevice1);
 						Cnt = CloseHandle(ReadHandle);
@@ -560,7 +560,7 @@ namespace teltaTia
 		private void WriteEEPROM(ref long DeviceHandle, ref long Size, ref byte[] ByteArray1, ref long Address)
 		{
 			long ByteReturned = 0;
-			object Status3 = null;
+			int Status3 = 0;
 			SECURITY_ATTRIBUTES sa=default(SECURITY_ATTRIBUTES);
 			long Cnt = 0;
 			ByteBuffer OutReportBuffer = default(ByteBuffer);
@@ -607,7 +607,7 @@ namespace teltaTia
 				Cnt = Written;
 				short Status1 = checked((short)WriteResult);
 				Status3 = WaitForSingleObject(HandleToUSBDevice1, 1000);
-				if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, WAIT_TIMEOUT, false))))
+				if (!(Status1 == 1 & Status3 != WAIT_TIMEOUT))
 				{
 					break;
 				}
@@ -619,8 +619,8 @@ namespace teltaTia
 					ByteReturned = BytesRead;
 					Status3 = WaitForSingleObject(ReadHandle, 1000);
 				}
-				while (!Conversions.ToBoolean(Operators.OrObject((InReportBuffer.byte01 == OutReportBuffer.byte01), Operators.CompareObjectEqual(Status3, WAIT_TIMEOUT, false))));
-				if (Operators.ConditionalCompareObjectEqual(Status3, WAIT_TIMEOUT, false))
+				while (!(InReportBuffer.byte01 == OutReportBuffer.byte01 | Status3 == WAIT_TIMEOUT));
+				if (Status3 == WAIT_TIMEOUT)
 				{
 					Cnt = CloseHandle(HandleToUSBDevice1);
 					Cnt = CloseHandle(ReadHandle);
@@ -634,7 +634,7 @@ namespace teltaTia
 		private void ReadExternalEEPROM(long DeviceHandle, int Size, byte[] ByteArray1, long Address, bool WithFrame)
 		{
 			long ByteReturned = 0;
-			object Status3 = null;
+			int Status3 = 0;
 			SECURITY_ATTRIBUTES sa = default(SECURITY_ATTRIBUTES);
 			int TransferLength;
 
@@ -662,7 +662,7 @@ namespace teltaTia
 					Cnt = Written;
 					short Status1 = checked((short)WriteResult);
 					Status3 = WaitForSingleObject(checked((int)DeviceHandle), 1000);
-					if (!Conversions.ToBoolean(Operators.AndObject((Status1 == 1), Operators.CompareObjectNotEqual(Status3, WAIT_TIMEOUT, false))))
+					if (!(Status1 == 1 & Status3 != WAIT_TIMEOUT))
 					{
 						break;
 					}
@@ -674,8 +674,8 @@ namespace teltaTia
 						ByteReturned = BytesRead;
 						Status3 = WaitForSingleObject(ReadHandle, 1000);
 					}
-					while (!Conversions.ToBoolean(Operators.OrObject((ReadBuffer2.byte01 == WriteBuffer.byte01), Operators.CompareObjectEqual(Status3, WAIT_TIMEOUT, false))));
-					if (Operators.ConditionalCompareObjectEqual(Status3, WAIT_TIMEOUT, false))
+					while (!(ReadBuffer2.byte01 == WriteBuffer.byte01 | Status3 == WAIT_TIMEOUT));
+					if (Status3 == WAIT_TIMEOUT)
 					{
 
 						// a generator that is only being scanned is closed by the caller: reopen only the connected one

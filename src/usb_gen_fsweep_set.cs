@@ -28,7 +28,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -40,7 +40,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -94,7 +94,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+                if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -106,7 +106,7 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                    } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                     if (retval == WAIT_TIMEOUT)
@@ -164,7 +164,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+                if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -176,7 +176,7 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                    } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                     if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -227,7 +227,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+                if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -239,7 +239,7 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                    } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                     if (retval == WAIT_TIMEOUT)
@@ -323,7 +323,7 @@ namespace teltaTia
 
                 retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-                if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+                if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                                  // Write command was successful
                                                                                                  // otherwise a timeout occurred
                 {
@@ -335,7 +335,7 @@ namespace teltaTia
 
                         retval = WaitForSingleObject(ReadHandle, 1000);
 
-                    } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                    } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                     if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -436,7 +436,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -448,7 +448,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -539,7 +539,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -551,7 +551,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -641,7 +641,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT) ) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                                          // Write command was successful
                                                                                                          // otherwise a timeout occurred
             {
@@ -653,7 +653,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -702,7 +702,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT) ) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -714,7 +714,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -763,7 +763,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT) ) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                                          // Write command was successful
                                                                                                          // otherwise a timeout occurred
             {
@@ -775,7 +775,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout
@@ -820,7 +820,7 @@ namespace teltaTia
 
             retval = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-            if (System.Convert.ToBoolean((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) == true) // This indicates that the
+            if ((lngreturnvalue == 1) & (retval != WAIT_TIMEOUT)) // This indicates that the
                                                                                              // Write command was successful
                                                                                              // otherwise a timeout occurred
             {
@@ -832,7 +832,7 @@ namespace teltaTia
 
                     retval = WaitForSingleObject(ReadHandle, 1000);
 
-                } while (!System.Convert.ToBoolean((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
+                } while (!((readBuffer.byte01 == writeBuffer.byte01) | (retval == WAIT_TIMEOUT)));
 
 
                 if (retval == WAIT_TIMEOUT) // If there was a failure of the Read file due to timeout

@@ -700,7 +700,7 @@ namespace teltaTia
 				//readbuffer is the data packet sent back by the trainer
 				EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
 				
-				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != WAIT_TIMEOUT))
+				if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 				{
 					
 					do
@@ -786,7 +786,7 @@ namespace teltaTia
 				//readbuffer is the data packet sent back by the trainer
 				EventObject = WaitForSingleObject(checked((int)DeviceHandle), 1000);
 				
-				if (Convert.ToBoolean(BytesWritten == 1 & EventObject != WAIT_TIMEOUT))
+				if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
 				{
 					
 					do

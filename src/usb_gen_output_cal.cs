@@ -16,10 +16,10 @@ namespace teltaTia
         ByteBuffer GWBuffer = new ByteBuffer();
         ByteBuffer GRBuffer = new ByteBuffer();
         int nBytesReturned = 0;
-        object dReturn = null;
+        int dReturn = 0;
         int functionReturnValue = 0;
         double X1 = 0;
-        object Dummy = null;
+        int Dummy = 0;
         SECURITY_ATTRIBUTES SecurityAttributes = new SECURITY_ATTRIBUTES();
         //set the security attributes of the created file handle
 
@@ -33,7 +33,7 @@ namespace teltaTia
             } else if (Operators.CompareString(GenModel, "SSG-6400HS", false) == 0) {
                 Dummy = SCPI_Command(":FREQ:" + MyFormat(Fr, "0.000000###") + "MHz");
                 Dummy = SCPI_Command(":PWR:" + MyFormat(pr , "0.000") + "dBm");
-                functionReturnValue = Conversions.ToInteger(Dummy);
+                functionReturnValue = Dummy;
             } else {
                 //////!If you want to change uA430 firmware, please comment codes below。
                 GWBuffer.byte00 = 0;
@@ -66,16 +66,15 @@ namespace teltaTia
 
                 Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, 0);
                 dReturn = WaitForSingleObject(HandleToUSBDevice1, 1000);
-                if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false))))
+                if (Dummy == 1 & dReturn != WAIT_TIMEOUT)
                 {
                     do
                     {
                         ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                         dReturn = WaitForSingleObject(ReadHandle, 1000);
                     }
-                    while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
-                    if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false))
+                    while (!(GRBuffer.byte01 == GWBuffer.byte01 | dReturn == WAIT_TIMEOUT));
+                    if (dReturn == WAIT_TIMEOUT)
                     {
                         Dummy = CloseHandle(HandleToUSBDevice1);
                         Dummy = CloseHandle(ReadHandle);
@@ -83,7 +82,7 @@ namespace teltaTia
                         ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
                     }
                     else {
-                        functionReturnValue = (int)Conversions.ToInteger(Dummy);
+                        functionReturnValue = Dummy;
                         return functionReturnValue; }
                 }
                 functionReturnValue = 0;
@@ -103,9 +102,9 @@ namespace teltaTia
         ByteBuffer GWBuffer = new ByteBuffer();
         ByteBuffer GRBuffer = new ByteBuffer();
         int nBytesReturned = 0;
-        object dReturn = null;
+        int dReturn = 0;
         int functionReturnValue = 0;
-        object Dummy = null;
+        int Dummy = 0;
         SECURITY_ATTRIBUTES SecurityAttributes = new SECURITY_ATTRIBUTES(); //set the security attributes of the created file handle
 
         if (Status == 0) { return functionReturnValue; }
@@ -116,7 +115,7 @@ namespace teltaTia
             if (Operators.CompareString(GenModel, "SSG-6400HS", false) == 0)
             {
                 Dummy = SCPI_Command(":PWR:RF:OFF");
-                functionReturnValue = Conversions.ToInteger(Dummy);
+                functionReturnValue = Dummy;
             }
             else
             {
@@ -126,15 +125,15 @@ namespace teltaTia
 
                 Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
                 dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
-                if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, ((int)1), false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false))))
+                if (Dummy == 1 & dReturn != WAIT_TIMEOUT)
                 {
                     do
                     {
                         ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                         dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                     }
-                    while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(((UInt32)GRBuffer.byte01), ((UInt32)GWBuffer.byte01), false), Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
-                    if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false))
+                    while (!(GRBuffer.byte01 == GWBuffer.byte01 | dReturn == WAIT_TIMEOUT));
+                    if (dReturn == WAIT_TIMEOUT)
                     {
                         Dummy = CloseHandle(HandleToUSBDevice1);
                         Dummy = CloseHandle(ReadHandle);
@@ -143,7 +142,7 @@ namespace teltaTia
                     }
                     else
                     {
-                        functionReturnValue = (int)Conversions.ToInteger(Dummy);
+                        functionReturnValue = Dummy;
                         return functionReturnValue;
                     }
                 }
@@ -165,9 +164,9 @@ namespace teltaTia
         ByteBuffer GWBuffer = new ByteBuffer();
         ByteBuffer GRBuffer = new ByteBuffer();
         int nBytesReturned = 0;
-        object dReturn = null;
+        int dReturn = 0;
         int functionReturnValue = 0;
-        object Dummy = null;
+        int Dummy = 0;
 
         SECURITY_ATTRIBUTES SecurityAttributes = new SECURITY_ATTRIBUTES();
         //set the security attributes of the created file handle
@@ -193,14 +192,13 @@ namespace teltaTia
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
 
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
+            if (Dummy == 1 & dReturn != WAIT_TIMEOUT) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
-                while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
+                while (!(GRBuffer.byte01 == GWBuffer.byte01 | dReturn == WAIT_TIMEOUT));
+                if (dReturn == WAIT_TIMEOUT) {
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
                     HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref SecurityAttributes, OPEN_EXISTING, 0, 0);
@@ -226,9 +224,9 @@ namespace teltaTia
         ByteBuffer GWBuffer = new ByteBuffer();
         ByteBuffer GRBuffer = new ByteBuffer();
         int nBytesReturned = 0;
-        object dReturn = null;
+        int dReturn = 0;
         int functionReturnValue = 0;
-        object Dummy = null;
+        int Dummy = 0;
 
         SECURITY_ATTRIBUTES SecurityAttributes = new SECURITY_ATTRIBUTES();
         // set the security attributes of the created file handle
@@ -247,14 +245,13 @@ namespace teltaTia
             //Value        
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
+            if (Dummy == 1 & dReturn != WAIT_TIMEOUT) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
-                while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
+                while (!(GRBuffer.byte01 == GWBuffer.byte01 | dReturn == WAIT_TIMEOUT));
+                if (dReturn == WAIT_TIMEOUT) {
 
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
@@ -285,9 +282,9 @@ namespace teltaTia
         ByteBuffer GWBuffer = new ByteBuffer();
         ByteBuffer GRBuffer = new ByteBuffer();
         int nBytesReturned = 0;
-        object dReturn = null;
+        int dReturn = 0;
         int functionReturnValue = 0;
-        object Dummy = null;
+        int Dummy = 0;
 
         SECURITY_ATTRIBUTES SecurityAttributes = new SECURITY_ATTRIBUTES(); // set the security attributes of the created file handle
 
@@ -302,14 +299,13 @@ namespace teltaTia
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
 
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
+            if (Dummy == 1 & dReturn != WAIT_TIMEOUT) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
-                while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
+                while (!(GRBuffer.byte01 == GWBuffer.byte01 | dReturn == WAIT_TIMEOUT));
+                if (dReturn == WAIT_TIMEOUT) {
 
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);
@@ -338,12 +334,12 @@ namespace teltaTia
         ByteBuffer GWBuffer = new ByteBuffer();
         ByteBuffer GRBuffer = new ByteBuffer();
         int nBytesReturned = 0;
-        object dReturn = null;
+        int dReturn = 0;
         int functionReturnValue = 0;
         byte[] TempArray = new byte[66];
         string StrVal;
         int i = 0;
-        object Dummy = null;
+        int Dummy = 0;
 
         SECURITY_ATTRIBUTES SecurityAttributes = new SECURITY_ATTRIBUTES();
         //set the security attributes of the created file handle
@@ -368,14 +364,13 @@ namespace teltaTia
             UpdateWriteBufferWithArray(ref TempArray, ref GWBuffer);
             Dummy = WriteFile(HandleToUSBDevice1, ref GWBuffer, (int)65, ref nBytesReturned, (int)0);
             dReturn = WaitForSingleObject(HandleToUSBDevice1, (int)1000);
-            if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(Dummy, 1, false), Operators.CompareObjectNotEqual(dReturn, WAIT_TIMEOUT, false)))) {
+            if (Dummy == 1 & dReturn != WAIT_TIMEOUT) {
                 do {
                     ReadFile(ReadHandle, ref GRBuffer, (int)65, ref nBytesReturned, ref HIDOverlapped);
                     dReturn = WaitForSingleObject(ReadHandle, (int)1000);
                 }
-                while (!Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual((int)GRBuffer.byte01, (int)GWBuffer.byte01, false),
-                    Operators.CompareObjectEqual(dReturn, WAIT_TIMEOUT, false))));
-                if (Operators.ConditionalCompareObjectEqual(dReturn, WAIT_TIMEOUT, false)) {
+                while (!(GRBuffer.byte01 == GWBuffer.byte01 | dReturn == WAIT_TIMEOUT));
+                if (dReturn == WAIT_TIMEOUT) {
 
                     Dummy = CloseHandle(HandleToUSBDevice1);
                     Dummy = CloseHandle(ReadHandle);

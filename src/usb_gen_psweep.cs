@@ -19,11 +19,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num3 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num4 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num4;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -32,11 +31,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num6 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num5, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num6;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -64,11 +62,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num1 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num2 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num2;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -77,11 +74,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num4;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -131,11 +127,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num3 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num4 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num4;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -144,11 +139,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num6 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num5, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num6;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -174,11 +168,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num3 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num4 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num4;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -187,11 +180,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num6 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num5, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num6;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -219,11 +211,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num1 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num2 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num2;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -232,11 +223,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num4;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -289,11 +279,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num1 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num2 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num2;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -302,11 +291,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num4;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -359,11 +347,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num1 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num2 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num2;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -372,11 +359,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num4;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -427,11 +413,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num3 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num4 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num4;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -440,11 +425,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num6 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num5, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num6;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -470,11 +454,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num3 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num4 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num3, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num4;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -483,11 +466,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num6 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num5, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num6;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num5 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num6 = (int)usb_gen.CloseHandle(ReadHandle);
@@ -516,13 +498,11 @@ namespace teltaTia
         int hFile1 = this.HandleToUSBDevice1;
         int num1 = 65;
         int lpNumberOfBytesWritten = (int) numberOfBytesWritten;
-        int num2 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten, 0);
+        int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten, 0);
         numberOfBytesWritten = (long) lpNumberOfBytesWritten;
-        object left1 = (object) num2;
-        object right1 = (object) usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-        if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(left1, (object) 1, false), Operators.CompareObjectNotEqual(right1, WAIT_TIMEOUT, false))))
+        int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
+        if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
         {
-          object left2;
           do
           {
             int hFile2 = this.ReadHandle;
@@ -530,11 +510,10 @@ namespace teltaTia
             int lpNumberOfBytesRead = (int) numberOfBytesRead;
             int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
             numberOfBytesRead = (long) lpNumberOfBytesRead;
-            object left3 = (object) num4;
-            left2 = (object) usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
+            waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
           }
-          while (!Conversions.ToBoolean(Operators.OrObject((object) ((int) lpBuffer2.byte01 == (int) lpBuffer1.byte01), Operators.CompareObjectEqual(left2, WAIT_TIMEOUT, false))));
-          if (Operators.ConditionalCompareObjectEqual(left2, WAIT_TIMEOUT, false))
+          while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+          if (waitResult == WAIT_TIMEOUT)
           {
             int num3 = (int) usb_gen.CloseHandle(this.HandleToUSBDevice1);
             int num4 = (int) usb_gen.CloseHandle(this.ReadHandle);
@@ -565,11 +544,10 @@ namespace teltaTia
       int hFile1 = this.HandleToUSBDevice1;
       int num2 = 65;
       int lpNumberOfBytesWritten = (int) numberOfBytesWritten;
-      int num5 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num2, ref lpNumberOfBytesWritten, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num2, ref lpNumberOfBytesWritten, 0);
       numberOfBytesWritten = (long) lpNumberOfBytesWritten;
-      object left1 = (object) num5;
-      object left3 = (object) usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(left1, (object) 1, false), Operators.CompareObjectNotEqual(left3, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(this.HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -578,11 +556,10 @@ namespace teltaTia
           int lpNumberOfBytesRead = (int) numberOfBytesRead;
           int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead, ref this.HIDOverlapped);
           numberOfBytesRead = (long) lpNumberOfBytesRead;
-          object left2 = (object) num4;
-          left3 = (object) usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(this.ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object) ((int) lpBuffer2.byte01 == (int) lpBuffer1.byte01), Operators.CompareObjectEqual(left3, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(left3, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num6 = (int) usb_gen.CloseHandle(this.HandleToUSBDevice1);
           int num7 = (int) usb_gen.CloseHandle(this.ReadHandle);
@@ -609,11 +586,10 @@ namespace teltaTia
       int hFile1 = HandleToUSBDevice1;
       int num1 = 65;
       int lpNumberOfBytesWritten1 = (int)numberOfBytesWritten;
-      int num2 = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
+      int writeResult = usb_gen.WriteFile(hFile1, ref lpBuffer1, num1, ref lpNumberOfBytesWritten1, 0);
       numberOfBytesWritten = (long)lpNumberOfBytesWritten1;
-      object obj1 = (object)num2;
-      object obj2 = (object)usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
-      if (Conversions.ToBoolean(Operators.AndObject(Operators.CompareObjectEqual(obj1, (object)1, false), Operators.CompareObjectNotEqual(obj2, WAIT_TIMEOUT, false))))
+      int waitResult = usb_gen.WaitForSingleObject(HandleToUSBDevice1, 1000);
+      if (writeResult == 1 & waitResult != WAIT_TIMEOUT)
       {
         do
         {
@@ -622,11 +598,10 @@ namespace teltaTia
           int lpNumberOfBytesRead1 = (int)numberOfBytesRead;
           int num4 = usb_gen.ReadFile(hFile2, ref lpBuffer2, num3, ref lpNumberOfBytesRead1, ref HIDOverlapped);
           numberOfBytesRead = (long)lpNumberOfBytesRead1;
-          object obj3 = (object)num4;
-          obj2 = (object)usb_gen.WaitForSingleObject(ReadHandle, 1000);
+          waitResult = usb_gen.WaitForSingleObject(ReadHandle, 1000);
         }
-        while (!Conversions.ToBoolean(Operators.OrObject((object)((int)lpBuffer2.byte01 == (int)lpBuffer1.byte01), Operators.CompareObjectEqual(obj2, WAIT_TIMEOUT, false))));
-        if (Operators.ConditionalCompareObjectEqual(obj2, WAIT_TIMEOUT, false))
+        while (!(lpBuffer2.byte01 == lpBuffer1.byte01 | waitResult == WAIT_TIMEOUT));
+        if (waitResult == WAIT_TIMEOUT)
         {
           int num3 = (int)usb_gen.CloseHandle(HandleToUSBDevice1);
           int num4 = (int)usb_gen.CloseHandle(ReadHandle);

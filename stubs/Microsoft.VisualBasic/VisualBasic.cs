@@ -108,46 +108,11 @@ namespace Microsoft.VisualBasic.CompilerServices
                 : string.CompareOrdinal(Left ?? "", Right ?? "");
             return Math.Sign(result);
         }
-
-        static int CompareObject(object Left, object Right, bool TextCompare)
-        {
-            if (Left is string || Right is string) return CompareString(Conversions.ToString(Left), Conversions.ToString(Right), TextCompare);
-            return Conversions.ToDouble(Left).CompareTo(Conversions.ToDouble(Right));
-        }
-
-        public static object CompareObjectEqual(object Left, object Right, bool TextCompare) => CompareObject(Left, Right, TextCompare) == 0;
-
-        public static object CompareObjectNotEqual(object Left, object Right, bool TextCompare) => CompareObject(Left, Right, TextCompare) != 0;
-
-        public static bool ConditionalCompareObjectEqual(object Left, object Right, bool TextCompare) => CompareObject(Left, Right, TextCompare) == 0;
-
-        // And / Or of two Booleans is logical; of numbers, bitwise
-        public static object AndObject(object Left, object Right)
-        {
-            if (Left is bool l && Right is bool r) return l & r;
-            return Conversions.ToLong(Left) & Conversions.ToLong(Right);
-        }
-
-        public static object OrObject(object Left, object Right)
-        {
-            if (Left is bool l && Right is bool r) return l | r;
-            return Conversions.ToLong(Left) | Conversions.ToLong(Right);
-        }
     }
 
     public static class Conversions
     {
-        public static bool ToBoolean(object Value)
-        {
-            if (Value == null) return false;
-            if (Value is bool b) return b;
-            if (Value is string s && bool.TryParse(s, out bool parsed)) return parsed;
-            return ToDouble(Value) != 0;
-        }
-
         public static int ToInteger(object Value) => checked((int)Math.Round(ToDouble(Value), MidpointRounding.ToEven));
-
-        internal static long ToLong(object Value) => checked((long)Math.Round(ToDouble(Value), MidpointRounding.ToEven));
 
         public static double ToDouble(object Value)
         {
