@@ -686,7 +686,7 @@ namespace teltaTia
             if ((EventObject == 0))
             {
                 string EventName = "";
-                EventObject = (int)CreateEvent(ref Security, unchecked((int)-1), unchecked((int)-1), ref EventName);
+                EventObject = CreateEvent(ref Security, -1, -1, ref EventName);
             }
 
             HIDOverlapped.Offset = 0;
@@ -751,9 +751,7 @@ namespace teltaTia
         // Reset connection
         private void ResetConnectionToUSBDevice(ref int DeviceNo, ref long HandleToUSBDevice1, ref string SN)
         {
-            short DName = 0;
-            long tempRef_dumy1;
-            VariantType tempRef_Index;
+            short MyHIDTotalNo = 0;
 
             // Closes USB connection
             if ((HandleToUSBDevice1 != 0))
@@ -772,16 +770,12 @@ namespace teltaTia
 
             if ((string.IsNullOrEmpty(SN)))
             {
-                tempRef_Index = (VariantType)DeviceNo;
+                VariantType Index = (VariantType)DeviceNo;
                 // Collects the first MY HID device device name
-                VariantType tempRef_Index2 = tempRef_Index;
+                bool Found = GetMyHid_Info(ref MyHIDTotalNo, ref Index, ref DeviceName1);
+                DeviceNo = (int)Index;
 
-                string tempRef_DName2 = DeviceName1;
-                int TempVal = -(GetMyHid_Info(ref DName, ref tempRef_Index2, ref tempRef_DName2) == true ? -1 : 0);
-                DeviceName1 = tempRef_DName2;
-                DeviceNo = (int)tempRef_Index2;
-
-                if ((TempVal == 0))
+                if (!Found)
                 {
                     DeviceIsConnected = false;
                     return;
@@ -794,9 +788,8 @@ namespace teltaTia
 
             // Collects the handle to USB device using the name collected above
             // overlapped device
-            string DeviceName = DeviceName1;
-            tempRef_dumy1 = 0;
-            HandleToUSBDevice1 = USBOpenDevice(ref DeviceName, ref tempRef_dumy1);
+            long OpenFlags = 0;
+            HandleToUSBDevice1 = USBOpenDevice(ref DeviceName1, ref OpenFlags);
 
             // out if the handle is zero
             if ((HandleToUSBDevice1 == 0))
@@ -814,13 +807,12 @@ namespace teltaTia
         {
             int functionReturnValue = 0;
 
-            byte FirmwareNo1 = 0;
-            byte FirmwareNo2 = 0;
-            byte FirmwareNo3 = 0;
-            byte FirmwareNo4 = 0;
-            long H1;
+            int FirmwareNo1 = 0;
+            int FirmwareNo2 = 0;
+            int FirmwareNo3 = 0;
+            int FirmwareNo4 = 0;
+            long DeviceHandle;
             int DeviceNo;
-            object L0;
 
             if ((Status == 1))
             {
@@ -836,9 +828,9 @@ namespace teltaTia
             // This selects the first device to be connected if there are more LIBs connected
 
             DeviceNo = 0;
-            H1 = HandleToUSBDevice1;
-            ResetConnectionToUSBDevice(ref DeviceNo, ref H1, ref SN);
-            HandleToUSBDevice1 = (int)H1;
+            DeviceHandle = HandleToUSBDevice1;
+            ResetConnectionToUSBDevice(ref DeviceNo, ref DeviceHandle, ref SN);
+            HandleToUSBDevice1 = (int)DeviceHandle;
             if ((HandleToUSBDevice1 < 1))
             {
                 if ((HandleToUSBDevice1 == -95))
@@ -854,19 +846,11 @@ namespace teltaTia
             }
             if ((DeviceIsConnected == true))
             {
-                L0 = Read_ModelName(ref GenModel);
-                L0 = Read_ModelName(ref GenModel);
+                Read_ModelName(ref GenModel);
+                Read_ModelName(ref GenModel);
 
-                string tempRef_Me2 = "";
-                int tempRef_FirmwareNo1 = FirmwareNo1;
-                int tempRef_FirmwareNo22 = FirmwareNo2;
-                int tempRef_FirmwareNo32 = FirmwareNo3;
-                int tempRef_FirmwareNo42 = FirmwareNo4;
-                this.FirmwareNo = GetExtFirmware(ref tempRef_FirmwareNo1, ref tempRef_FirmwareNo22, ref tempRef_FirmwareNo32, ref tempRef_FirmwareNo42, ref tempRef_Me2);
-                FirmwareNo4 = checked((byte)tempRef_FirmwareNo42);
-                FirmwareNo3 = checked((byte)tempRef_FirmwareNo32);
-                FirmwareNo2 = checked((byte)tempRef_FirmwareNo22);
-                FirmwareNo1 = checked((byte)tempRef_FirmwareNo1);
+                string FirmwareDate = "";
+                this.FirmwareNo = GetExtFirmware(ref FirmwareNo1, ref FirmwareNo2, ref FirmwareNo3, ref FirmwareNo4, ref FirmwareDate);
                 if ((FirmwareNo2 == 25 | FirmwareNo2 == 26 | FirmwareNo2 == 36))
                 {
                     FirmwareType = 1;
