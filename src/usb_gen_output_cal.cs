@@ -425,8 +425,7 @@ namespace teltaTia
     		tmpStr = "";
     		LastInd =( short) (FirstInd - 1);
     		{
-    			short forEndVar500 = LastInd;
-    			for (i =0; i <= forEndVar500; i = (short)unchecked((int)i+1)) {
+    			for (i = 0; i <= LastInd; i++) {
     				tmpStr = tmpStr + " " + SNArray[i];
     			}
     		}
@@ -463,8 +462,7 @@ namespace teltaTia
     	long I = 0;
     	
     	{
-    		long forEndVar502 = checked((long)(NoOfDevices - IAP_Num - 1));
-    		for (I = 0; I <= forEndVar502; I++)
+    		for (I = 0; I <= NoOfDevices - IAP_Num - 1; I++)
     		{
     			Application.DoEvents();
     			DevName = "";
