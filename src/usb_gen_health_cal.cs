@@ -113,7 +113,7 @@ namespace teltaTia
 			int Get_Noise_Spur_Mode = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
 			SECURITY_ATTRIBUTES MySecurityAttributes = default;
@@ -128,31 +128,29 @@ namespace teltaTia
 				BytesWritten = WriteFile(HandleToUSBDevice1, ref WriteBuffer, 65, ref BytesWritten, 0);
 				// *************************************************************************************************/
 				//readbuffer is the data packet sent back by the trainer
-				EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+				waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 				
-				if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+				if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 				{
 					do
 					{
 						// *************************************************************************************************/
 						ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 						// *************************************************************************************************/
-						EventObject = WaitForSingleObject(ReadHandle, 1000);
-					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+						waitResult = WaitForSingleObject(ReadHandle, 1000);
+					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 					
-					if (EventObject == WAIT_TIMEOUT)
+					if (waitResult == WAIT_TIMEOUT)
 					{
 						Get_Noise_Spur_Mode = 0;
 						
 						// *************************************************************************************************/
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
-						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
 						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref 
-																						argSec_Des, OPEN_EXISTING, 0, 0);
-						SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
+																						MySecurityAttributes, OPEN_EXISTING, 0, 0);
 						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref 
-																						argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+																						MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						// *************************************************************************************************/
 					}
 					else
@@ -175,7 +173,7 @@ namespace teltaTia
 			float GetDeviceTemperature = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -191,27 +189,25 @@ namespace teltaTia
 			// *************************************************************************************************/
 			
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -245,7 +241,7 @@ namespace teltaTia
 			long GetGenOnOffCounter = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -261,27 +257,25 @@ namespace teltaTia
 			// *************************************************************************************************/
 			
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -316,7 +310,7 @@ namespace teltaTia
 			long GetGenOperationTime = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -332,27 +326,25 @@ namespace teltaTia
 			// *************************************************************************************************/
 			
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -386,7 +378,7 @@ namespace teltaTia
 			long GetCALReminderOTVal = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -400,27 +392,25 @@ namespace teltaTia
 			BytesWritten = WriteFile(HandleToUSBDevice1, ref WriteBuffer, 65, ref BytesWritten, 0);
 			// *************************************************************************************************/
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -453,7 +443,7 @@ namespace teltaTia
 		    int GetCALReminderOTValIsRequired = default;
 		    int BytesWritten = 0;
 		    int BytesRead = 0;
-		    int EventObject;
+		    int waitResult;
 		    byte[] Buf = new byte[66];
 		    ByteBuffer ReadBuffer = default;
 		    ByteBuffer WriteBuffer = default;
@@ -465,27 +455,25 @@ namespace teltaTia
 		    BytesWritten = WriteFile(HandleToUSBDevice1, ref WriteBuffer, 65, ref BytesWritten, 0);
 		    // *************************************************************************************************/
 		    //readbuffer is the data packet sent back by the trainer
-		    EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+		    waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 
-		    if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+		    if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 		    {
 		        do
 		        {
 		            // *************************************************************************************************/
 		            ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 		            // *************************************************************************************************/
-		            EventObject = WaitForSingleObject(ReadHandle, 1000);
-		        } while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+		            waitResult = WaitForSingleObject(ReadHandle, 1000);
+		        } while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 
-		        if (EventObject == WAIT_TIMEOUT)
+		        if (waitResult == WAIT_TIMEOUT)
 		        {
 		            // *************************************************************************************************/
 		            var argtmpResult = CloseHandle(HandleToUSBDevice1);
 		            var argtmpResult1 = CloseHandle(ReadHandle);
-		            SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-		            HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-		            SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-		            ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+		            HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+		            ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 		            // *************************************************************************************************/
 		        }
 		        else
@@ -504,7 +492,7 @@ namespace teltaTia
 			string GetCALReminderDate = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -519,27 +507,25 @@ namespace teltaTia
 			// *************************************************************************************************/
 			
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -573,7 +559,7 @@ namespace teltaTia
 			int GetCALReminderDateIsRequired = default;
 			int BytesWritten = 0;
 			int BytesRead = 0;
-			int EventObject;
+			int waitResult;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -586,27 +572,25 @@ namespace teltaTia
 			// *************************************************************************************************/
 			
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -629,7 +613,7 @@ namespace teltaTia
 		{
 			double GetGenMaxFreqAlter = default;
 			int BytesWritten = 0;
-			int EventObject;
+			int waitResult;
 			int BytesRead = 0;
 			ByteBuffer ReadBuffer = default;
 			ByteBuffer WriteBuffer = default;
@@ -642,27 +626,25 @@ namespace teltaTia
 			// *************************************************************************************************/
 			
 			//readbuffer is the data packet sent back by the trainer
-			EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+			waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 			
-			if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+			if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 			{
 				do
 				{
 					// *************************************************************************************************/
 					ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 					// *************************************************************************************************/
-					EventObject = WaitForSingleObject(ReadHandle, 1000);
-				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+					waitResult = WaitForSingleObject(ReadHandle, 1000);
+				} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 				
-				if (EventObject == WAIT_TIMEOUT)
+				if (waitResult == WAIT_TIMEOUT)
 				{
 					// *************************************************************************************************/
 					var argtmpResult = CloseHandle(HandleToUSBDevice1);
 					var argtmpResult1 = CloseHandle(ReadHandle);
-					SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-					SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+					HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+					ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 					// *************************************************************************************************/
 				}
 				else
@@ -681,7 +663,7 @@ namespace teltaTia
 		{
 			int Read_ModelName = default;
 			int BytesWritten = 0;
-			int EventObject;
+			int waitResult;
 			int BytesRead = 0;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
@@ -698,9 +680,9 @@ namespace teltaTia
 				// *************************************************************************************************/
 				
 				//readbuffer is the data packet sent back by the trainer
-				EventObject = WaitForSingleObject(HandleToUSBDevice1, 1000);
+				waitResult = WaitForSingleObject(HandleToUSBDevice1, 1000);
 				
-				if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+				if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 				{
 					
 					do
@@ -708,18 +690,16 @@ namespace teltaTia
 						// *************************************************************************************************/
 						ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 						// *************************************************************************************************/
-						EventObject = WaitForSingleObject(ReadHandle, 1000);
-					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+						waitResult = WaitForSingleObject(ReadHandle, 1000);
+					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 					
-					if (EventObject == WAIT_TIMEOUT)
+					if (waitResult == WAIT_TIMEOUT)
 					{
 						// *************************************************************************************************/
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
-						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-						SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						// *************************************************************************************************/
 						Read_ModelName = 0;
 						ModelName = "";
@@ -767,7 +747,7 @@ namespace teltaTia
 		{
 			int Read_ModelNamePrivate = default;
 			int BytesWritten = 0;
-			int EventObject;
+			int waitResult;
 			int BytesRead = 0;
 			byte[] Buf = new byte[66];
 			ByteBuffer ReadBuffer = default;
@@ -784,9 +764,9 @@ namespace teltaTia
 				// *************************************************************************************************/
 				
 				//readbuffer is the data packet sent back by the trainer
-				EventObject = WaitForSingleObject(checked((int)DeviceHandle), 1000);
+				waitResult = WaitForSingleObject(checked((int)DeviceHandle), 1000);
 				
-				if (BytesWritten == 1 & EventObject != WAIT_TIMEOUT)
+				if (BytesWritten == 1 & waitResult != WAIT_TIMEOUT)
 				{
 					
 					do
@@ -794,20 +774,18 @@ namespace teltaTia
 						// *************************************************************************************************/
 						ReadFile(ReadHandle, ref ReadBuffer, 65, ref BytesRead, ref HIDOverlapped);
 						// *************************************************************************************************/
-						EventObject = WaitForSingleObject(ReadHandle, 1000);
-					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | EventObject == WAIT_TIMEOUT));
+						waitResult = WaitForSingleObject(ReadHandle, 1000);
+					} while (!(ReadBuffer.byte01 == WriteBuffer.byte01 | waitResult == WAIT_TIMEOUT));
 					
-					if (EventObject == WAIT_TIMEOUT)
+					if (waitResult == WAIT_TIMEOUT)
 					{
 						// *************************************************************************************************/
 						// a generator that is only being scanned is closed by the caller: reopen only the connected one
 						if (DeviceHandle != HandleToUSBDevice1) return Read_ModelNamePrivate;
 						var argtmpResult = CloseHandle(HandleToUSBDevice1);
 						var argtmpResult1 = CloseHandle(ReadHandle);
-						SECURITY_ATTRIBUTES argSec_Des = MySecurityAttributes;
-						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des, OPEN_EXISTING, 0, 0);
-						SECURITY_ATTRIBUTES argSec_Des1 = MySecurityAttributes;
-						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref argSec_Des1, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+						HandleToUSBDevice1 = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, 0, 0);
+						ReadHandle = CreateFile(DeviceName1, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, ref MySecurityAttributes, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
 						// *************************************************************************************************/
 					}
 					else
